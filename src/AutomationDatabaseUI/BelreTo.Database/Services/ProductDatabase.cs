@@ -60,7 +60,7 @@ namespace BelreTo.Database.Services
         /// <summary>
         /// 初始化数据库（创建表结构）
         /// </summary>
-        public (bool ok, string message) Initialize()
+        public (bool Success, string Message) Initialize()
         {
             try
             {
