@@ -173,6 +173,7 @@ namespace BelreTo.Database
             if (config == null) throw new ArgumentNullException(nameof(config));
             if (string.IsNullOrWhiteSpace(config.ProviderType)) throw new ArgumentException("ProviderType 不能为空", nameof(config));
 
+            config.Id = id; // 实例 Id 与注册 Id 一致
             var instance = CreateDatabaseInstance(config);
 
             IDatabase previous = null;
