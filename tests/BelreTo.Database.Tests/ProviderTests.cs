@@ -49,6 +49,12 @@ namespace BelreTo.Database.Tests
                 Assert.DoesNotContain("belreto_pw", db.ConnectionString);
                 TestData.ExerciseProvider(db);
             }
+            using (var db = new MySqlDatabase())
+            {
+                db.Configure(new DatabaseConfig { ConnectionString = "Server=localhost;Database=belreto_test;Uid=belreto;Pwd=belreto_pw" });
+                Assert.True(db.TestConnection().Success);
+                Assert.DoesNotContain("belreto_pw", db.ConnectionString);
+            }
         }
 
         [Fact]
