@@ -14,7 +14,7 @@ namespace BelreTo.Database.Tests
         public static string NewDir() =>
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "belreto-" + Guid.NewGuid().ToString("N"))).FullName;
 
-        /// <summary>.ci/run 在本机 MariaDB 上建的测试库与用户</summary>
+        /// <summary>tests/run 在本机 MariaDB 上建的测试库与用户</summary>
         public static DatabaseConfig MySqlConfig(string password = "belreto_pw") => new DatabaseConfig
         {
             Name = "MySqlTest",
