@@ -42,6 +42,13 @@ namespace BelreTo.Database.Tests
 
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM sys_users WHERE username = 'admin'"));
             Assert.Equal((long)SeededKeys.Length, Scalar("SELECT COUNT(*) FROM sys_permissions"));
+
+            using (var other = new SystemDatabase(Path.Combine(TestData.NewDir(), "configs")) { DefaultAdminPassword = "Init#2026" })
+            {
+                Assert.True(other.Initialize().Success);
+                Assert.Equal("密码错误", other.ValidateUser("admin", "admin123").Message);
+                Assert.True(other.ValidateUser("admin", "Init#2026").Success);
+            }
         }
 
         [Fact]
@@ -60,7 +67,8 @@ namespace BelreTo.Database.Tests
             Assert.Equal(0L, Scalar("SELECT login_failed_count FROM sys_users WHERE username = 'admin'"));
             Assert.NotEqual(DBNull.Value, Scalar("SELECT last_login_at FROM sys_users WHERE username = 'admin'"));
 
-            _sys.Database.ExecuteNonQuery("UPDATE sys_users SET is_locked = 1");
+            for (int i = 0; i < 5; i++)
+                Assert.Equal("密码错误", _sys.ValidateUser("admin", "wrong").Message);
             Assert.Equal("账号已锁定", _sys.ValidateUser("admin", "admin123").Message);
             _sys.Database.ExecuteNonQuery("UPDATE sys_users SET is_enabled = 0");
             Assert.Equal("账号已禁用", _sys.ValidateUser("admin", "admin123").Message);

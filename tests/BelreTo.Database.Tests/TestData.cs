@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using BelreTo.Database.Interfaces;
 using BelreTo.Database.Models;
 using Xunit;
@@ -26,7 +27,7 @@ namespace BelreTo.Database.Tests
             ConnectionTimeout = 5
         };
 
-        /// <summary>建表、参数化插入、查询、标量、失败回滚的事务、表名、表结构</summary>
+        /// <summary>建表、参数化插入、查询、标量、失败回滚的事务、表名、表结构、并发的异步调用</summary>
         public static void ExerciseProvider(IDatabase db)
         {
             Assert.True(db.Open());
@@ -54,6 +55,14 @@ namespace BelreTo.Database.Tests
             Assert.False(cols[1].IsNullable);
             Assert.Equal(50, cols[1].MaxLength);
             Assert.True(cols[2].IsNullable);
+
+            // 同一实例上并发的异步写与读
+            var writes = Enumerable.Range(10, 1000).Select(i => db.ExecuteNonQueryAsync(
+                "INSERT INTO items (id, name) VALUES (@id, 'c')", new Dictionary<string, object> { { "@id", i } })).ToArray();
+            var reads = Enumerable.Range(0, 1000).Select(i => db.ExecuteQueryAsync("SELECT name FROM items WHERE id = 1")).ToArray();
+            Task.WhenAll(writes).Wait();
+            Assert.All(Task.WhenAll(reads).Result, t => Assert.Equal("螺丝 'M3'", t.Rows[0]["name"]));
+            Assert.Equal(1001, Convert.ToInt32(db.ExecuteScalar("SELECT COUNT(*) FROM items")));
 
             db.Close();
             Assert.False(db.IsConnected);

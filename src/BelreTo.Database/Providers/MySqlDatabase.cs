@@ -163,6 +163,7 @@ namespace BelreTo.Database.Providers
         /// <inheritdoc/>
         public int ExecuteNonQuery(string sql, IDictionary<string, object> parameters = null)
         {
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 EnsureOpen();
@@ -179,6 +180,7 @@ namespace BelreTo.Database.Providers
         /// <inheritdoc/>
         public DataTable ExecuteQuery(string sql, IDictionary<string, object> parameters = null)
         {
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 EnsureOpen();
@@ -200,6 +202,7 @@ namespace BelreTo.Database.Providers
         /// <inheritdoc/>
         public object ExecuteScalar(string sql, IDictionary<string, object> parameters = null)
         {
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 EnsureOpen();
@@ -219,6 +222,7 @@ namespace BelreTo.Database.Providers
             if (sqlCommands == null) return true;
             EnsureOpen();
 
+            lock (_sync)
             using (var tran = _connection.BeginTransaction())
             {
                 try
@@ -258,6 +262,7 @@ namespace BelreTo.Database.Providers
             var sql = "SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA = @dbName ORDER BY TABLE_NAME";
             var parameters = new Dictionary<string, object> { { "@dbName", _config.DatabaseName } };
 
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 EnsureOpen();
@@ -295,6 +300,7 @@ namespace BelreTo.Database.Providers
                 { "@tableName", tableName }
             };
 
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 EnsureOpen();

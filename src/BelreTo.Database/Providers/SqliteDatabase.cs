@@ -12,7 +12,7 @@ namespace BelreTo.Database.Providers
 {
     /// <summary>
     /// SQLite 数据库实现
-    /// 基于 Microsoft.Data.Sqlite；config.Server 为数据库文件路径，连接保持打开（last_insert_rowid() 依赖同一连接）
+    /// 基于 Microsoft.Data.Sqlite；config.Server 为数据库文件路径，连接保持打开（last_insert_rowid() 依赖同一连接），各操作在 _sync 锁内依次使用它
     /// </summary>
     [DatabaseProvider("sqlite", DisplayName = "SQLite", RequiresServer = false,
         Description = "SQLite 本地文件数据库，基于 Microsoft.Data.Sqlite")]
@@ -126,6 +126,7 @@ namespace BelreTo.Database.Providers
         /// <inheritdoc/>
         public int ExecuteNonQuery(string sql, IDictionary<string, object> parameters = null)
         {
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 return cmd.ExecuteNonQuery();
@@ -141,6 +142,7 @@ namespace BelreTo.Database.Providers
         /// <inheritdoc/>
         public DataTable ExecuteQuery(string sql, IDictionary<string, object> parameters = null)
         {
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 var table = new DataTable();
@@ -161,6 +163,7 @@ namespace BelreTo.Database.Providers
         /// <inheritdoc/>
         public object ExecuteScalar(string sql, IDictionary<string, object> parameters = null)
         {
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             {
                 return cmd.ExecuteScalar();
@@ -179,6 +182,7 @@ namespace BelreTo.Database.Providers
             if (sqlCommands == null) return true;
             EnsureOpen();
 
+            lock (_sync)
             using (var tran = _connection.BeginTransaction())
             {
                 try
@@ -217,6 +221,7 @@ namespace BelreTo.Database.Providers
             var list = new List<string>();
             var sql = "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' ORDER BY name";
 
+            lock (_sync)
             using (var cmd = CreateCommand(sql, null))
             using (var reader = cmd.ExecuteReader())
             {
@@ -241,6 +246,7 @@ namespace BelreTo.Database.Providers
             var sql = "SELECT name, type, \"notnull\", pk, dflt_value FROM pragma_table_info(@tableName) ORDER BY cid";
             var parameters = new Dictionary<string, object> { { "@tableName", tableName } };
 
+            lock (_sync)
             using (var cmd = CreateCommand(sql, parameters))
             using (var reader = cmd.ExecuteReader())
             {

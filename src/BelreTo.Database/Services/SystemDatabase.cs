@@ -27,6 +27,12 @@ namespace BelreTo.Database.Services
         /// <summary>连接是否正常</summary>
         public bool IsConnected => _db?.IsConnected ?? false;
 
+        /// <summary>首次初始化时创建的 admin 账号的初始密码（在 Initialize 之前设置）</summary>
+        public string DefaultAdminPassword { get; set; } = "admin123";
+
+        /// <summary>连续输错密码达到此次数即锁定账号</summary>
+        private const int MaxLoginFailedCount = 5;
+
         /// <summary>
         /// 构造
         /// </summary>
@@ -181,7 +187,7 @@ namespace BelreTo.Database.Services
 
             // 创建 admin 用户
             string salt = GenerateSalt();
-            string hash = HashPassword("admin123", salt);
+            string hash = HashPassword(DefaultAdminPassword, salt);
             var userParams = new Dictionary<string, object>
             {
                 { "@username", "admin" },
@@ -277,8 +283,9 @@ namespace BelreTo.Database.Services
             if (inputHash != storedHash)
             {
                 _db.ExecuteNonQuery(
-                    "UPDATE sys_users SET login_failed_count = login_failed_count + 1 WHERE id = @id",
-                    new Dictionary<string, object> { { "@id", userId } });
+                    "UPDATE sys_users SET login_failed_count = login_failed_count + 1, " +
+                    "is_locked = CASE WHEN login_failed_count + 1 >= @max THEN 1 ELSE is_locked END WHERE id = @id",
+                    new Dictionary<string, object> { { "@id", userId }, { "@max", MaxLoginFailedCount } });
                 return (false, userId, "密码错误");
             }
 
