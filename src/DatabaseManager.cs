@@ -52,9 +52,7 @@ namespace BelreTo.Database
 
                 try
                 {
-                    var impls = ScanImplementations<IDatabase>();
-
-                    foreach (Type implType in impls)
+                    foreach (Type implType in ScanImplementations<IDatabase>())
                     {
                         var attr = implType.GetCustomAttribute<DatabaseProviderAttribute>();
                         if (attr == null)
@@ -85,8 +83,7 @@ namespace BelreTo.Database
         /// <param name="config">配置，包含 ProviderType 与连接信息</param>
         private IDatabase CreateDatabaseInstance(DatabaseConfig config)
         {
-            var providers = GetAvailableProviders();
-            var provider = providers.FirstOrDefault(p =>
+            var provider = GetAvailableProviders().FirstOrDefault(p =>
                 string.Equals(p.ProviderType, config.ProviderType, StringComparison.OrdinalIgnoreCase));
 
             if (provider == null)
@@ -327,7 +324,7 @@ namespace BelreTo.Database
         /// <summary>
         /// 获取所有数据库配置信息
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<DatabaseConfig> GetAllDatabaseConfigs()
+        public IReadOnlyList<DatabaseConfig> GetAllDatabaseConfigs()
         {
             var result = new List<DatabaseConfig>();
             lock (_sync)
@@ -358,7 +355,7 @@ namespace BelreTo.Database
             {
                 string target = path ?? _configPath;
                 if (string.IsNullOrWhiteSpace(target))
-                    throw new System.ArgumentException("配置文件路径不能为空", nameof(path));
+                    throw new ArgumentException("配置文件路径不能为空", nameof(path));
 
                 _configPath = target;
 
