@@ -171,13 +171,10 @@ namespace BelreTo.Database.Services
         private void EnsureDefaultAdmin()
         {
             // 检查 admin 用户是否存在
-            var countObj = _db.ExecuteScalar("SELECT COUNT(*) FROM sys_users WHERE username = 'admin'");
-            int count = Convert.ToInt32(countObj);
-            if (count > 0) return;
+            if (Convert.ToInt32(_db.ExecuteScalar("SELECT COUNT(*) FROM sys_users WHERE username = 'admin'")) > 0) return;
 
             // 确保 admin 角色存在
-            var roleIdObj = _db.ExecuteScalar("SELECT id FROM sys_roles WHERE role_name = 'admin'");
-            int adminRoleId = Convert.ToInt32(roleIdObj);
+            int adminRoleId = Convert.ToInt32(_db.ExecuteScalar("SELECT id FROM sys_roles WHERE role_name = 'admin'"));
             if (adminRoleId == 0)
             {
                 _db.ExecuteNonQuery(
@@ -235,8 +232,7 @@ namespace BelreTo.Database.Services
             };
 
             // 先给 admin 角色分配所有权限
-            var adminRoleIdObj = _db.ExecuteScalar("SELECT id FROM sys_roles WHERE role_name = 'admin'");
-            int adminRoleId = Convert.ToInt32(adminRoleIdObj);
+            int adminRoleId = Convert.ToInt32(_db.ExecuteScalar("SELECT id FROM sys_roles WHERE role_name = 'admin'"));
 
             foreach (var (key, name, cat) in permissions)
             {
@@ -245,9 +241,8 @@ namespace BelreTo.Database.Services
                     "INSERT OR IGNORE INTO sys_permissions (permission_key, display_name, category) VALUES (@k, @n, @c)", p);
 
                 // 获取 permission_id
-                var pidObj = _db.ExecuteScalar("SELECT id FROM sys_permissions WHERE permission_key = @k",
-                    new Dictionary<string, object> { { "@k", key } });
-                int pid = Convert.ToInt32(pidObj);
+                int pid = Convert.ToInt32(_db.ExecuteScalar("SELECT id FROM sys_permissions WHERE permission_key = @k",
+                    new Dictionary<string, object> { { "@k", key } }));
 
                 var rp = new Dictionary<string, object> { { "@rid", adminRoleId }, { "@pid", pid } };
                 _db.ExecuteNonQuery(
@@ -324,8 +319,7 @@ namespace BelreTo.Database.Services
                 WHERE ur.user_id = @uid AND p.permission_key = @pk";
             var dt = _db.ExecuteQuery(sql,
                 new Dictionary<string, object> { { "@uid", userId }, { "@pk", permissionKey } });
-            int cnt = Convert.ToInt32(dt.Rows[0][0]);
-            return cnt > 0;
+            return Convert.ToInt32(dt.Rows[0][0]) > 0;
         }
 
         // ========== 审计日志 ==========
@@ -392,8 +386,7 @@ namespace BelreTo.Database.Services
 
             // 总数
             var countSql = "SELECT COUNT(*) FROM sys_audit_logs " + where;
-            var countObj = _db.ExecuteScalar(countSql, p);
-            int total = Convert.ToInt32(countObj);
+            int total = Convert.ToInt32(_db.ExecuteScalar(countSql, p));
 
             // 分页
             int offset = (pageIndex - 1) * pageSize;
