@@ -26,8 +26,7 @@ namespace BelreTo.Database.UI
             // 若提供者实现声明了自己的配置页，则优先使用
             if (database?.Database != null)
             {
-                var impl = database.Database.GetType();
-                var attr = impl.GetCustomAttribute<DatabaseProviderAttribute>(false);
+                var attr = database.Database.GetType().GetCustomAttribute<DatabaseProviderAttribute>(false);
                 if (attr?.ConfigPageType != null && typeof(FrameworkElement).IsAssignableFrom(attr.ConfigPageType))
                 {
                     pageType = attr.ConfigPageType;
@@ -46,8 +45,8 @@ namespace BelreTo.Database.UI
             if (page == null)
                 page = new DefaultDatabaseConfigPage();
 
-            if (database != null && page is IDatabaseConfigPage host)
-                host.BindDatabase(database);
+            if (database != null && page is IDatabaseConfigPage configPage)
+                configPage.BindDatabase(database);
 
             return page;
         }

@@ -75,8 +75,7 @@ namespace BelreTo.Database.UI
             if (!_db.IsConnected) { TableList.Items.Add("(未连接 — 点「初始化/建表」或「测试连接」)"); return; }
             try
             {
-                var names = _db.Database.GetTableNames();
-                foreach (string n in names)
+                foreach (string n in _db.Database.GetTableNames())
                 {
                     long cnt = -1;
                     try
@@ -123,13 +122,11 @@ namespace BelreTo.Database.UI
         {
             if (_db?.Config == null) { DialogHelper.ShowWarning("未绑定产品数据库", "警告"); return; }
 
-            string server = TxtServer.Text?.Trim();
-            _db.Config.Server = server; // 写入当前配置
+            _db.Config.Server = TxtServer.Text?.Trim(); // 写入当前配置
             if (ProductDatabaseManager.SaveConfig(_db.ProductName, _db.Config))
             {
                 // 立刻按新配置重建并重新绑定，实现「保存即生效」
-                var r = ProductDatabaseManager.Recreate(_db.ProductName);
-                BindDatabase(r);
+                BindDatabase(ProductDatabaseManager.Recreate(_db.ProductName));
                 DialogHelper.Success("配置已保存并生效");
             }
             else
